@@ -1,0 +1,7 @@
+namespace BackGammon.Backend.Shared.Model
+{
+    public class GameConfiguration
+    {
+        public int MoveTimeoutPerMove { get; set; }
+    }
+}

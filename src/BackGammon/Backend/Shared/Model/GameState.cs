@@ -1,0 +1,9 @@
+namespace BackGammon.Backend.Shared.Model
+{
+    public enum GameState
+    {
+        DefineWhoStarts,
+        Active,
+        Finished
+    }
+}

@@ -1,0 +1,7 @@
+namespace BackGammon.Backend.Shared.Model
+{
+    public class UserRuntimeStateInfo
+    {
+        public bool IsConnected { get; set; }
+    }
+}
