@@ -76,7 +76,7 @@ namespace Space.Galberex.Games.NardeBackgammon
 
             Connected = false;
             SocketConnection = new HubConnectionBuilder()
-                .WithUrl("https://game-server.example/hubs/long-bg", options =>
+                .WithUrl(Environment.GetEnvironmentVariable("BACKGAMMON_SERVER_URL") ?? "https://game-server.example/hubs/long-bg", options =>
                 {
                     options.AccessTokenProvider = () => Task.FromResult(Credentials.AccessToken);
                 })

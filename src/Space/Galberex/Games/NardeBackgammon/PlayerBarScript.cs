@@ -32,7 +32,7 @@ namespace Space.Galberex.Games.NardeBackgammon {
 
                 status = value;
                 visualStatus.sprite = status switch {
-                    PlayerConnectionStatus.Online => onlineStatusImage,
+                    PlayerConnectionStatus.Connected => onlineStatusImage,
                     _ => offlineStatusImage
                 };
             }

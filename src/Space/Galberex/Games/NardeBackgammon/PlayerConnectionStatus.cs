@@ -1,0 +1,8 @@
+namespace Space.Galberex.Games.NardeBackgammon
+{
+    public enum PlayerConnectionStatus
+    {
+        Connected,
+        Disconnected
+    }
+}

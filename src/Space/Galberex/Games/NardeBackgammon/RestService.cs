@@ -1,0 +1,6 @@
+namespace Space.Galberex.Games.NardeBackgammon
+{
+    public class RestService
+    {
+    }
+}
