@@ -55,7 +55,7 @@ namespace UnityEngine
                 behaviour.started = true;
                 Call(behaviour, "Start");
             }
-            foreach (var behaviour in behaviours.Where(behaviour => objects.Contains(behaviour.gameObject)))
+            foreach (var behaviour in behaviours.Where(behaviour => objects.Contains(behaviour.gameObject) && behaviour.gameObject.activeSelf))
             {
                 Call(behaviour, "Update");
             }

@@ -1,12 +1,9 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using BackGammon.Backend.Shared.Model;
 using Space.Galberex.Games.NardeBackgammon;
 using Space.Galberex.Games.NardeBackgammon.Model;
-using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace NardeBackgammon.Tests
@@ -54,11 +51,8 @@ namespace NardeBackgammon.Tests
         public async Task BoardSendsOnlyMovesOfTheTreeAndUndoesTheLastOne()
         {
             DataHolder.Instance.Game = await GameWithWhiteToMove();
-            var board = new GameObject("Board").AddComponent<Board>();
-            board.playerLabels = new[] { new GameObject("a").AddComponent<Text>(), new GameObject("b").AddComponent<Text>() };
-            board.diceLabels = new[] { new GameObject("c").AddComponent<Text>(), new GameObject("d").AddComponent<Text>() };
-            board.turnLabel = new GameObject("e").AddComponent<Text>();
-            board.movesLabel = new GameObject("f").AddComponent<Text>();
+            using var scene = new TestScene("PlayScene");
+            var board = scene.Host.Board;
             var sent = new List<MoveInfo>();
             board.OnStartMove += (moves, moveRemotely) => sent.AddRange(moves);
             board.UpdateShownInfo();
@@ -73,7 +67,6 @@ namespace NardeBackgammon.Tests
             board.UndoMove();
 
             Assert.Equal(new[] { "3+1", "4+-1" }, sent.Select(move => $"{move.FromIndex}+{move.Points}"));
-            FrameLoop.Clear();
         }
     }
 }

@@ -50,7 +50,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             turnLabel.text = game.State == GameState.Finished ? "Game over" :
                 game.State == GameState.DefineWhoStarts ? $"{active.Name} to cast who starts" :
                 $"{active.Name} to {(active.DiceIsCast ? "move" : "roll")}";
-            movesLabel.text = IsAwaitingMove ? "Moves: " + string.Join(" ", node.Children.Select(child => $"{child.Move.FromIndex}+{child.Move.Points}")) : string.Empty;
+            movesLabel.text = IsAwaitingMove ? string.Join(" ", node.Children.Select(child => $"{child.Move.FromIndex}+{child.Move.Points}")) : string.Empty;
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace Space.Galberex.Games.NardeBackgammon
             var sequence = DOTween.Sequence();
             foreach (var move in moves)
             {
-                sequence.AppendInterval(MoveSeconds);
                 sequence.AppendCallback(() => { movesLabel.text = $"Moved {move.FromIndex} -> {Math.Min(move.ToIndex, 24)}"; });
+                sequence.AppendInterval(MoveSeconds);
             }
             sequence.AppendCallback(() => { OnFinishMove(); });
         }

@@ -473,6 +473,20 @@ namespace Space.Galberex.Games.NardeBackgammon
 
         void MakeAIMove()
         {
+            if (AIPlayer == null)
+            {
+                AIPlayer = new AIPlayer(DataHolder.Instance.GetAIEngine());
+            }
+            var currentGame = DataHolder.Instance.Game;
+            var aiPlayerInfo = currentGame.GetPlayerInfo(AIPlayerId);
+            if (!aiPlayerInfo.DiceIsCast)
+            {
+                board.RollDice(currentGame.ActivePlayerIndex);
+                return;
+            }
+            var moves = AIPlayer.ChooseMoves(currentGame, aiPlayerInfo);
+            OnBoardStartMove(moves);
+            board.MoveCheckers(moves);
         }
 
         /// <summary>
