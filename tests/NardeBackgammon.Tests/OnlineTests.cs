@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Threading.Tasks;
+using BackGammon.Backend.Shared.Model;
+using GameServer;
+using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Extensions.DependencyInjection;
+using Space.Galberex.Games.NardeBackgammon;
+using Xunit;
+
+namespace NardeBackgammon.Tests
+{
+    public class OnlineTests
+    {
+        /// <summary>
+        /// The server stand-in runs here; user 201 plays through the screens, user 202 is a plain
+        /// SignalR client. Awaits on the opponent's side run off the frame loop's thread.
+        /// </summary>
+        [Fact]
+        public void TwoClientsMatchDecideWhoStartsAndReceiveEachOthersTurns()
+        {
+            var url = Environment.GetEnvironmentVariable("BACKGAMMON_SERVER_URL");
+            var server = GameServer.Program.Build(new[] { "--urls", $"http://127.0.0.1:{TestScene.ServerPort}" });
+            server.Services.GetRequiredService<Games>().Dice = new ScriptedDice(5, 2, 6, 1);
+            server.StartAsync().Wait();
+            var opponent = new HubConnectionBuilder()
+                .WithUrl(url, options => options.AccessTokenProvider = () => Task.FromResult("202"))
+                .Build();
+            var updates = new ConcurrentQueue<GameInfo>();
+            opponent.On<GameInfo>("UpdateGame", game => updates.Enqueue(game));
+            opponent.StartAsync().Wait();
+            var opponentMatch = opponent.InvokeAsync<GameInfo>("MakeMatch");
+            try
+            {
+                DataHolder.Instance.Credentials = new UserCredentials { Id = "201", Name = "Player 201", AccessToken = "201" };
+                using var scene = new TestScene("MainScene");
+                scene.RunUntil(() => DataHolder.Instance.Connected);
+                scene.Press("online");
+                scene.RunUntil(() => scene.Printed.Contains("OtherPlayerBar.Name: Player 202") && opponentMatch.IsCompleted);
+                Assert.Equal(202, opponentMatch.Result.Players[0].UserId);
+
+                scene.Press("roll 1");
+                scene.RunUntil(() => scene.Printed.Contains("Dice1: 5"));
+                Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("CastDice")).Result);
+                scene.RunUntil(() => scene.Printed.Contains("Dice0: 2") && scene.Printed.Contains("Turn: Player 201 to roll"));
+
+                scene.Press("roll 1");
+                scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
+                scene.Press("move 0 6");
+                scene.RunUntil(() => updates.Any(game => game.GetPlayerInfo(201).MoveSequence.Count == 1) && scene.Host.Board.IsAwaitingMove);
+                Assert.Equal(1, updates.Last().GetPlayerInfo(201).Checkers[6]);
+            }
+            finally
+            {
+                Task.Run(() => opponent.DisposeAsync().AsTask()).Wait();
+                Task.Run(() => server.StopAsync()).Wait();
+            }
+        }
+    }
+}
