@@ -35,13 +35,10 @@ namespace UnityPlayer
             host.Load("MainScene");
             while (true)
             {
-                while (lines.TryTake(out var line))
+                if (lines.TryTake(out var line) && !host.Press(line))
                 {
-                    if (!host.Press(line))
-                    {
-                        FrameLoop.RunFrame();
-                        return;
-                    }
+                    FrameLoop.RunFrame();
+                    return;
                 }
                 host.RunFrame();
                 Thread.Sleep(20);

@@ -63,6 +63,7 @@ namespace UnityPlayer
                 var next = SceneManager.RequestedScene;
                 SceneManager.RequestedScene = null;
                 Load(next);
+                FrameLoop.RunFrame();
             }
             PrintChanges();
         }
