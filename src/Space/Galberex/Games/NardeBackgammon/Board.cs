@@ -28,6 +28,11 @@ namespace Space.Galberex.Games.NardeBackgammon
 
         public bool IsAwaitingMove { get; set; }
 
+        private PlayerInfo ActivePlayer
+        {
+            get { return DataHolder.Instance.Game.Players[DataHolder.Instance.Game.ActivePlayerIndex]; }
+        }
+
         private void Start()
         {
             UpdateShownInfo();
@@ -43,7 +48,7 @@ namespace Space.Galberex.Games.NardeBackgammon
                 playerLabels[i].text = $"{player.Name}  {string.Join(" ", points)}  off:{player.Checkers[24]}";
                 ShowDice(i);
             }
-            var active = game.Players[game.ActivePlayerIndex];
+            var active = ActivePlayer;
             var node = active.MoveTree.GetNodeForPath(active.LastMovePath);
             IsAwaitingMove = game.State == GameState.Active && active.DiceIsCast && !node.IsLeaf &&
                              (!game.IsRemote || active.UserId.ToString() == DataHolder.Instance.Credentials.Id);
@@ -90,7 +95,7 @@ namespace Space.Galberex.Games.NardeBackgammon
 
         public void MakeMove(int fromIndex, int points)
         {
-            var player = DataHolder.Instance.Game.Players[DataHolder.Instance.Game.ActivePlayerIndex];
+            var player = ActivePlayer;
             var node = player.MoveTree.GetNodeForPath(player.LastMovePath);
             if (!IsAwaitingMove || !node.Children.Any(child => child.Move.FromIndex == fromIndex && child.Move.Points == points))
             {
@@ -102,7 +107,7 @@ namespace Space.Galberex.Games.NardeBackgammon
 
         public void UndoMove()
         {
-            var player = DataHolder.Instance.Game.Players[DataHolder.Instance.Game.ActivePlayerIndex];
+            var player = ActivePlayer;
             if (!IsAwaitingMove || player.MoveSequence.Count == 0)
             {
                 Debug.Log("There is no move to undo");
