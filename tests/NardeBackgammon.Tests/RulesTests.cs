@@ -46,6 +46,13 @@ namespace NardeBackgammon.Tests
             Assert.Equal(new[] { "6+5" }, Moves(player.MoveTree.Children[0]));
             Assert.Equal(new[] { "5+6" }, Moves(player.MoveTree.Children[1]));
             Assert.Equal(11, player.MoveTree.CalcMaxPointsDown());
+
+            // 6-6 after 0+6: 15+6 leaves 14+6 making six points in a row (19 to 0) with the
+            // opponent behind, so it ends the turn a six short and is not offered.
+            var game = NewGame();
+            SetCheckers(game.Players[0], (0, 9), (14, 2), (15, 1), (19, 1), (22, 1), (23, 1));
+            var sixes = Roll(game, 6, 6);
+            Assert.Equal(new[] { "14+6" }, Moves(sixes.MoveTree.Children[0]));
         }
 
         [Fact]

@@ -152,14 +152,24 @@ namespace BackGammon.Backend.Shared.Helpers
             {
                 maxPoints += point;
             }
-            // Goes backwards so RemoveAt doesn't shift entries still to be checked. It drops first
-            // moves whose deepest branch can't reach the full total.
-            for (int i = playerState.MoveTree.Children.Count - 1; i >= 0; i--)
+            // Goes backwards so RemoveAt doesn't shift entries still to be checked. It drops moves,
+            // at every depth, whose deepest branch can't reach the full total.
+            var parents = new Stack<MoveTreeNode>();
+            parents.Push(playerState.MoveTree);
+            while (parents.Count > 0)
             {
-                if (playerState.MoveTree.Children[i].CalcMaxPointsDown() < maxPoints)
+                var parent = parents.Pop();
+                for (int i = parent.Children.Count - 1; i >= 0; i--)
                 {
-                    playerState.MoveTree.Children[i].Clear();
-                    playerState.MoveTree.Children.RemoveAt(i);
+                    if (parent.Children[i].CalcMaxPointsDown() < maxPoints)
+                    {
+                        parent.Children[i].Clear();
+                        parent.Children.RemoveAt(i);
+                    }
+                    else
+                    {
+                        parents.Push(parent.Children[i]);
+                    }
                 }
             }
         }
