@@ -385,12 +385,12 @@ namespace Space.Galberex.Games.NardeBackgammon
                     WriteString(writer, Credentials.AccessToken);
                     UnityEngine.Debug.Log("Saved successfully");
                 }
+                dirty = false;
             }
             catch (Exception e)
             {
                 UnityEngine.Debug.Log("Failed to save: " + e.Message);
             }
-            dirty = false;
         }
 
         public void Load()
