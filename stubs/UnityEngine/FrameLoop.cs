@@ -35,10 +35,15 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Drops every object and coroutine, as Unity does when it unloads a scene.
+        /// Drops every object and coroutine, as Unity does when it unloads a scene, and calls
+        /// OnDestroy on each behaviour.
         /// </summary>
         public static void Clear()
         {
+            foreach (var behaviour in objects.SelectMany(gameObject => gameObject.components).OfType<MonoBehaviour>().ToList())
+            {
+                Call(behaviour, "OnDestroy");
+            }
             objects.Clear();
             coroutines.Clear();
         }

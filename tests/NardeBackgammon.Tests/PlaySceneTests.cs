@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using BackGammon.Backend.Shared.Model;
 using Space.Galberex.Games.NardeBackgammon;
 using UnityEngine;
@@ -76,6 +77,8 @@ namespace NardeBackgammon.Tests
             scene.RunUntil(() => scene.Printed.Contains("Dialog: GAME FINISHED." + Environment.NewLine + "White player wins [ok]"));
             scene.Press("ok");
             Assert.Equal("MainScene", scene.Host.SceneName);
+            var handlers = (Delegate)typeof(DataHolder).GetField("OnActivated", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(DataHolder.Instance);
+            Assert.DoesNotContain(handlers.GetInvocationList(), handler => handler.Target is PlaySceneScript);
         }
 
         [Fact]

@@ -182,15 +182,20 @@ namespace Space.Galberex.Games.NardeBackgammon
             DataHolder.Instance.OnActivated      += OnActivated;
         }
 
-        /// <summary>
-        /// OnPlayerStateUpdate, OnDeactivated and OnActivated are not removed here.
-        /// </summary>
         void UnsubscribeFromEvents()
         {
             DataHolder.Instance.OnConnect        -= OnConnectSocket;
             DataHolder.Instance.OnDisconnect     -= OnDisconnectSocket;
             DataHolder.Instance.OnConnectionError -= OnConnectSocketError;
             DataHolder.Instance.OnGameUpdate     -= OnRemoteGameUpdate;
+            DataHolder.Instance.OnPlayerStateUpdate -= OnPlayerStateUpdate;
+            DataHolder.Instance.OnDeactivated    -= OnDeactivated;
+            DataHolder.Instance.OnActivated      -= OnActivated;
+        }
+
+        void OnDestroy()
+        {
+            UnsubscribeFromEvents();
         }
 
         void OnDeactivated()
