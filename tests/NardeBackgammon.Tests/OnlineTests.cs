@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using BackGammon.Backend.Shared.Model;
 using GameServer;
@@ -20,6 +21,14 @@ namespace NardeBackgammon.Tests
         [Fact]
         public void TwoClientsMatchDecideWhoStartsAndReceiveEachOthersTurns()
         {
+            // Another test's start screen may still be connecting, with its own user; and the
+            // screen's first GetCurrentGame answer, once in, sets this game to null.
+            DataHolder.Instance.Credentials = new UserCredentials { Id = "201", Name = "Player 201", AccessToken = "201" };
+            DataHolder.Instance.Game = new GameInfo();
+            while (DataHolder.Instance.SocketConnection.State != HubConnectionState.Disconnected)
+            {
+                Thread.Sleep(10);
+            }
             var url = Environment.GetEnvironmentVariable("BACKGAMMON_SERVER_URL");
             var server = GameServer.Program.Build(new[] { "--urls", $"http://127.0.0.1:{TestScene.ServerPort}" });
             server.Services.GetRequiredService<Games>().Dice = new ScriptedDice(5, 2, 6, 1);
@@ -33,9 +42,8 @@ namespace NardeBackgammon.Tests
             var opponentMatch = opponent.InvokeAsync<GameInfo>("MakeMatch");
             try
             {
-                DataHolder.Instance.Credentials = new UserCredentials { Id = "201", Name = "Player 201", AccessToken = "201" };
                 using var scene = new TestScene("MainScene");
-                scene.RunUntil(() => DataHolder.Instance.Connected);
+                scene.RunUntil(() => DataHolder.Instance.Connected && DataHolder.Instance.Game == null);
                 scene.Press("online");
                 scene.RunUntil(() => scene.Printed.Contains("OtherPlayerBar.Name: Player 202") && opponentMatch.IsCompleted);
                 Assert.Equal(202, opponentMatch.Result.Players[0].UserId);
