@@ -53,11 +53,25 @@ namespace NardeBackgammon.Tests
                 Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("CastDice")).Result);
                 scene.RunUntil(() => scene.Printed.Contains("Dice0: 2") && scene.Printed.Contains("Turn: Player 201 to roll"));
 
+                // The connection drops while the server is busy: the failed cast stops the dice,
+                // and the reconnect shows the cast that the server made.
+                var games = server.Services.GetRequiredService<Games>();
+                games.Gate.Wait();
                 scene.Press("roll 1");
+                scene.Press("pause");
+                scene.RunUntil(() => scene.Printed.Last(line => line.StartsWith("Dice1:")) != "Dice1: rolling...");
+                games.Gate.Release();
                 scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
                 scene.Press("move 0 6");
                 scene.RunUntil(() => updates.Any(game => game.GetPlayerInfo(201).MoveSequence.Count == 1) && scene.Host.Board.IsAwaitingMove);
                 Assert.Equal(1, updates.Last().GetPlayerInfo(201).Checkers[6]);
+
+                // A failed move call gives the turn back to the board.
+                games.Gate.Wait();
+                scene.Press("move 6 1");
+                scene.Press("pause");
+                scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
+                games.Gate.Release();
             }
             finally
             {

@@ -357,14 +357,19 @@ namespace Space.Galberex.Games.NardeBackgammon
         }
 
         /// <summary>
-        /// If MakeMoveAsync throws, RemoteMoveInProgress stays true and no later refresh comes from
-        /// this flag.
+        /// RemoteMoveInProgress is cleared even if MakeMoveAsync throws, so the board is refreshed.
         /// </summary>
         async Task MakeRemoteMoveAsync(List<MoveInfo> moves)
         {
             RemoteMoveInProgress = true;
-            await DataHolder.Instance.MakeMoveAsync(DataHolder.Instance.Game.ActivePlayerIndex, moves);
-            RemoteMoveInProgress = false;
+            try
+            {
+                await DataHolder.Instance.MakeMoveAsync(DataHolder.Instance.Game.ActivePlayerIndex, moves);
+            }
+            finally
+            {
+                RemoteMoveInProgress = false;
+            }
         }
 
         private void OnBoardFinishMove()
@@ -391,6 +396,7 @@ namespace Space.Galberex.Games.NardeBackgammon
                     else
                     {
                         Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] RollDiceRemoteAsync failed: {task.Exception}");
+                        ScheduleUIAction(() => { board.StopRoll(playerIndex); });
                     }
                 });
         }
