@@ -40,7 +40,7 @@ namespace UnityEngine
         /// </summary>
         public static void Clear()
         {
-            foreach (var behaviour in objects.SelectMany(gameObject => gameObject.components).OfType<MonoBehaviour>().ToList())
+            foreach (var behaviour in Components.OfType<MonoBehaviour>().ToList())
             {
                 Call(behaviour, "OnDestroy");
             }
