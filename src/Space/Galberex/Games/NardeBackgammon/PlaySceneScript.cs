@@ -253,15 +253,14 @@ namespace Space.Galberex.Games.NardeBackgammon
                 }
                 if (previousGame.State == GameState.Active)
                 {
-                    // GetOtherPlayerInfo returns the opponent, despite the local names.
-                    var localPlayerInfoOld = previousGame.GetOtherPlayerInfo(localPlayerId);
-                    var localPlayerInfoNew = updatedGame.GetOtherPlayerInfo(localPlayerId);
-                    if (!localPlayerInfoOld.DiceIsCast)
+                    var otherPlayerInfoOld = previousGame.GetOtherPlayerInfo(localPlayerId);
+                    var otherPlayerInfoNew = updatedGame.GetOtherPlayerInfo(localPlayerId);
+                    if (!otherPlayerInfoOld.DiceIsCast)
                     {
                         // If the opponent had not rolled before, the update is their dice roll
                         // when their dice are now cast or the turn has already passed back to us;
                         // otherwise it is a move.
-                        if (localPlayerInfoNew.DiceIsCast || updatedGame.ActivePlayerIndex == localPlayerIndex)
+                        if (otherPlayerInfoNew.DiceIsCast || updatedGame.ActivePlayerIndex == localPlayerIndex)
                         {
                             OnRemoteDiceRoll_ActiveGame((localPlayerIndex + 1) % 2);
                         }
@@ -608,7 +607,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             var oldGameState = DataHolder.Instance.PreviousGameState;
             var newGameState = DataHolder.Instance.Game;
             Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Dice rolled (define who starts) for user [{playerIndex}].");
-            var myDiceInfo = newGameState.Players[playerIndex].Dice;
+            var diceInfo = newGameState.Players[playerIndex].Dice;
             // Setup follows the roll when the game became active or both dice were cleared, e.g. a
             // tie that forces a reroll; after only one roll it waits for the other player.
             var showSetupAfterRoll = 
@@ -616,12 +615,12 @@ namespace Space.Galberex.Games.NardeBackgammon
             Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] This is {(showSetupAfterRoll ? "second" : "first")} roll");
             if (!newGameState.IsRemote || playerIndex == localPlayerIndex)
             {
-                Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Player [{playerIndex}] roll: {myDiceInfo.FirstDie}");
+                Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Player [{playerIndex}] roll: {diceInfo.FirstDie}");
                 board.StopRoll(playerIndex);
             }
             else
             {
-                Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Player [{playerIndex}] roll: {myDiceInfo.FirstDie}");
+                Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Player [{playerIndex}] roll: {diceInfo.FirstDie}");
                 board.ShowRollDice(playerIndex, oldGameState.State);
             }
             if (newGameState.IsRemote)
@@ -647,8 +646,8 @@ namespace Space.Galberex.Games.NardeBackgammon
         void OnRemoteDiceRoll_ActiveGame(int playerIndex)
         {
             var newGameState = DataHolder.Instance.Game;
-            var roll = newGameState.Players[playerIndex];
-            Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Dice rolled (make move) for player [{playerIndex}]: [{roll.Dice.FirstDie}][{roll.Dice.SecondDie}]");
+            var playerInfo = newGameState.Players[playerIndex];
+            Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] Dice rolled (make move) for player [{playerIndex}]: [{playerInfo.Dice.FirstDie}][{playerInfo.Dice.SecondDie}]");
             var showSetupAfterRoll = true;
             var sequenceSchedulingDelay = 2.0f;
             if (!newGameState.IsRemote || playerIndex == localPlayerIndex)
@@ -661,7 +660,7 @@ namespace Space.Galberex.Games.NardeBackgammon
                 }
                 else
                 {
-                    board.SetupDiceAfterRoll(roll);
+                    board.SetupDiceAfterRoll(playerInfo);
                 }
             }
             else
