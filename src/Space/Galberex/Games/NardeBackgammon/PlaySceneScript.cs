@@ -692,23 +692,23 @@ namespace Space.Galberex.Games.NardeBackgammon
         {
             // Capacity 4 covers the most moves in one turn, which is four with doubles.
             var moveList = new List<MoveInfo>(4);
-            var path1 = before.LastMovePath;
-            var path2 = after.LastMovePath;
-            var copyOfPath1 = new List<int>(path1);
+            var beforePath = before.LastMovePath;
+            var afterPath = after.LastMovePath;
+            var currentPath = new List<int>(beforePath);
             int delta;
             int indexStart;
             int indexStop;
-            if (path2.Count > path1.Count)
+            if (afterPath.Count > beforePath.Count)
             {
                 delta = 1;
-                indexStart = path1.Count;
-                indexStop = path2.Count;
+                indexStart = beforePath.Count;
+                indexStop = afterPath.Count;
             }
             else
             {
                 delta = -1;
-                indexStart = path1.Count - 1;
-                indexStop = path2.Count - 1;
+                indexStart = beforePath.Count - 1;
+                indexStop = afterPath.Count - 1;
             }
             // Equal lengths give no moves, even if the paths differ.
             for (var i = indexStart; i != indexStop; i += delta)
@@ -717,9 +717,9 @@ namespace Space.Galberex.Games.NardeBackgammon
                 {
                     // The node is looked up after extending the path, so it holds the move that
                     // was just added.
-                    copyOfPath1.Add(path2[i]);
+                    currentPath.Add(afterPath[i]);
                 }
-                var node = after.MoveTree.GetNodeForPath(copyOfPath1);
+                var node = after.MoveTree.GetNodeForPath(currentPath);
                 moveList.Add(delta <= 0 ?
                     new MoveInfo()
                     {
@@ -734,7 +734,7 @@ namespace Space.Galberex.Games.NardeBackgammon
                 if (delta < 0)
                 {
                     // Trimming comes after the lookup, so each node is the step being undone.
-                    copyOfPath1.RemoveAt(copyOfPath1.Count - 1);
+                    currentPath.RemoveAt(currentPath.Count - 1);
                 }
             }
             return moveList;
