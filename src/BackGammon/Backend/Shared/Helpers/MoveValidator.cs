@@ -248,7 +248,6 @@ namespace BackGammon.Backend.Shared.Helpers
             int movePoints = moveCombination[0];
             List<int> restMoveCombination = new List<int>(3);
             CopyWithoutFirst(moveCombination, restMoveCombination);
-            List<int> maxMoveCombination1 = new List<int>(4);
             List<int> maxMoveCombination = new List<int>(4);
             for (int i = 0; i < 24; i++)
             {
@@ -260,9 +259,9 @@ namespace BackGammon.Backend.Shared.Helpers
                 }
                 currPoints += movePoints;                
                 state.MoveChecker(i, i + movePoints);                
-                maxMoveCombination1 = GetMaxMoveCombination(game, state, restMoveCombination, parentPoints + movePoints);                
+                List<int> restMaxMoveCombination = GetMaxMoveCombination(game, state, restMoveCombination, parentPoints + movePoints);                
                 state.MoveChecker(i + movePoints, i);
-                currPoints += GetPoints(maxMoveCombination1);
+                currPoints += GetPoints(restMaxMoveCombination);
                 if (currPoints > maxPoints)
                 {   
                     maxPoints = currPoints;
@@ -271,7 +270,7 @@ namespace BackGammon.Backend.Shared.Helpers
                     {
                         maxMoveCombination.Add(movePoints);
                     }
-                    maxMoveCombination.AddRange(maxMoveCombination1);
+                    maxMoveCombination.AddRange(restMaxMoveCombination);
                 }
             }
             return maxMoveCombination;
