@@ -26,7 +26,7 @@ namespace Space.Galberex.Games.NardeBackgammon
         bool dirty;
         UserCredentials credentials;
         IEvaluator evaluator;
-        private string persisitentDataPath;
+        private string persistentDataPath;
 
         public event Action OnActivated = () => { };
         public event Action OnDeactivated = () => { };
@@ -93,19 +93,19 @@ namespace Space.Galberex.Games.NardeBackgammon
 
             SocketConnection.On<GameInfo>("UpdateGame", HandleGameUpdate);
             SocketConnection.On<UserRuntimeStateInfo>("UpdatePlayerState", HandlePlayerStateUpdate);
-            UnityEngine.Debug.Log("Data path: " + PersisitentDataPath);
+            UnityEngine.Debug.Log("Data path: " + PersistentDataPath);
         }
 
-        private string PersisitentDataPath
+        private string PersistentDataPath
         {
             get
             {
-                if (string.IsNullOrEmpty(persisitentDataPath))
+                if (string.IsNullOrEmpty(persistentDataPath))
                 {
-                    persisitentDataPath = Application.persistentDataPath;
+                    persistentDataPath = Application.persistentDataPath;
                 }
 
-                return persisitentDataPath;
+                return persistentDataPath;
             }
         }
 
@@ -376,7 +376,7 @@ namespace Space.Galberex.Games.NardeBackgammon
 
             try
             {
-                using (FileStream stream = File.Open(Path.Combine(PersisitentDataPath, DataFileName), FileMode.Create))
+                using (FileStream stream = File.Open(Path.Combine(PersistentDataPath, DataFileName), FileMode.Create))
                 using (BinaryWriter writer = new BinaryWriter(stream))
                 {
                     WriteString(writer, Credentials.Name);
@@ -395,7 +395,7 @@ namespace Space.Galberex.Games.NardeBackgammon
 
         public void Load()
         {
-            if (!File.Exists(Path.Combine(PersisitentDataPath, DataFileName)))
+            if (!File.Exists(Path.Combine(PersistentDataPath, DataFileName)))
                 return;
 
             Load(DataFileName);
@@ -405,7 +405,7 @@ namespace Space.Galberex.Games.NardeBackgammon
         {
             try
             {
-                using (FileStream stream = File.Open(Path.Combine(PersisitentDataPath, DataFileName), FileMode.Open))
+                using (FileStream stream = File.Open(Path.Combine(PersistentDataPath, DataFileName), FileMode.Open))
                 using (BinaryReader reader = new BinaryReader(stream))
                 {
                     Credentials.Name = ReadString(reader);
