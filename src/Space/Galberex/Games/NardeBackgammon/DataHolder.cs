@@ -152,7 +152,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             {
                 time.Stop();
                 UnityEngine.Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] CastDiceAsync elapsed msec {time.ElapsedMilliseconds}");
-                return await Task.FromResult<GameInfo>(null);
+                return null;
             }
 
             PreserveGameState();
@@ -171,7 +171,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             {
                 time.Stop();
                 UnityEngine.Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] CastDiceAsync elapsed msec {time.ElapsedMilliseconds}");
-                return await Task.FromResult<GameInfo>(null);
+                return null;
             }
             
             GameInfo newGameInfo = await SocketConnection.InvokeAsync<GameInfo>("CastDice");
@@ -201,7 +201,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             {
                 time.Stop();
                 UnityEngine.Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] MakeMoveAsync elapsed msec {time.ElapsedMilliseconds}");
-                return await Task.FromResult<GameInfo>(null);
+                return null;
             }
 
             PreserveGameState();
@@ -219,7 +219,7 @@ namespace Space.Galberex.Games.NardeBackgammon
             {
                 time.Stop();
                 UnityEngine.Debug.Log($"[{DateTime.Now:HH:mm:ss.fff}] MakeMoveAsync elapsed msec {time.ElapsedMilliseconds}");
-                return await Task.FromResult<GameInfo>(null);
+                return null;
             }
             
             GameInfo newGameInfo = await SocketConnection.InvokeAsync<GameInfo>("MoveCheckers", moves);
