@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,6 +73,23 @@ namespace NardeBackgammon.Tests
                 scene.Press("pause");
                 scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
                 games.Gate.Release();
+
+                // The opponent plays a turn; the screen's next turn then ends on the opponent's
+                // path of that turn, which the board shows without the opponent's move tree.
+                scene.RunUntil(() => DataHolder.Instance.Connected && scene.Host.Board.IsAwaitingMove);
+                scene.Press("move 6 1");
+                scene.RunUntil(() => scene.Printed.Last(line => line.StartsWith("Turn:")) == "Turn: Player 202 to roll");
+                ((ScriptedDice)games.Dice).Add(3, 4, 1, 2);
+                Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("CastDice")).Result);
+                var opponentMoves = new List<MoveInfo> { new MoveInfo { FromIndex = 0, Points = 3 }, new MoveInfo { FromIndex = 3, Points = 4 } };
+                Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("MoveCheckers", opponentMoves)).Result);
+                scene.RunUntil(() => scene.Printed.Last(line => line.StartsWith("Turn:")) == "Turn: Player 201 to roll");
+                scene.Press("roll 1");
+                scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
+                scene.Press("move 7 1");
+                scene.RunUntil(() => scene.Host.Board.IsAwaitingMove);
+                scene.Press("move 8 2");
+                scene.RunUntil(() => scene.Printed.Last(line => line.StartsWith("Turn:")) == "Turn: Player 202 to roll");
             }
             finally
             {

@@ -49,7 +49,8 @@ namespace Space.Galberex.Games.NardeBackgammon
                 ShowDice(i);
             }
             var active = ActivePlayer;
-            var node = active.MoveTree.GetNodeForPath(active.LastMovePath);
+            // Until the dice are cast, LastMovePath is the previous turn's, and the tree may be gone.
+            var node = active.DiceIsCast ? active.MoveTree.GetNodeForPath(active.LastMovePath) : null;
             IsAwaitingMove = game.State == GameState.Active && active.DiceIsCast && !node.IsLeaf &&
                              (!game.IsRemote || active.UserId.ToString() == DataHolder.Instance.Credentials.Id);
             turnLabel.text = game.State == GameState.Finished ? "Game over" :
@@ -96,8 +97,7 @@ namespace Space.Galberex.Games.NardeBackgammon
         public void MakeMove(int fromIndex, int points)
         {
             var player = ActivePlayer;
-            var node = player.MoveTree.GetNodeForPath(player.LastMovePath);
-            if (!IsAwaitingMove || !node.Children.Any(child => child.Move.FromIndex == fromIndex && child.Move.Points == points))
+            if (!IsAwaitingMove || !player.MoveTree.GetNodeForPath(player.LastMovePath).Children.Any(child => child.Move.FromIndex == fromIndex && child.Move.Points == points))
             {
                 Debug.Log($"Move {fromIndex}+{points} is not possible");
                 return;
