@@ -32,7 +32,9 @@ namespace NardeBackgammon.Tests
             }
             var url = Environment.GetEnvironmentVariable("BACKGAMMON_SERVER_URL");
             var server = GameServer.Program.Build(new[] { "--urls", $"http://127.0.0.1:{TestScene.ServerPort}" });
-            server.Services.GetRequiredService<Games>().Dice = new ScriptedDice(5, 2, 6, 1);
+            var games = server.Services.GetRequiredService<Games>();
+            var dice = new ScriptedDice(5, 2, 6, 1);
+            games.Dice = dice;
             server.StartAsync().Wait();
             var opponent = new HubConnectionBuilder()
                 .WithUrl(url, options => options.AccessTokenProvider = () => Task.FromResult("202"))
@@ -56,7 +58,6 @@ namespace NardeBackgammon.Tests
 
                 // The connection drops while the server is busy: the failed cast stops the dice,
                 // and the reconnect shows the cast that the server made.
-                var games = server.Services.GetRequiredService<Games>();
                 games.Gate.Wait();
                 scene.Press("roll 1");
                 scene.Press("pause");
@@ -79,7 +80,7 @@ namespace NardeBackgammon.Tests
                 scene.RunUntil(() => DataHolder.Instance.Connected && scene.Host.Board.IsAwaitingMove);
                 scene.Press("move 6 1");
                 scene.RunUntil(() => scene.Printed.Last(line => line.StartsWith("Turn:")) == "Turn: Player 202 to roll");
-                ((ScriptedDice)games.Dice).Add(3, 4, 1, 2);
+                dice.Add(3, 4, 1, 2);
                 Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("CastDice")).Result);
                 var opponentMoves = new List<MoveInfo> { new MoveInfo { FromIndex = 0, Points = 3 }, new MoveInfo { FromIndex = 3, Points = 4 } };
                 Assert.NotNull(Task.Run(() => opponent.InvokeAsync<GameInfo>("MoveCheckers", opponentMoves)).Result);
